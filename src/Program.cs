@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -23,6 +24,7 @@ namespace DalriTia
         private static HttpListener httpListener;
         private static readonly List<System.Net.HttpListenerResponse> sseSubscribers = new List<System.Net.HttpListenerResponse>();
         private static readonly object sseLock = new object();
+        private static readonly string[] allowedOrigins = (ConfigurationManager.AppSettings["AllowedOrigins"] ?? "").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
         private static NotifyIcon trayIcon;
         private static Icon iconGold;
@@ -174,6 +176,12 @@ namespace DalriTia
             try
             {
                 string origin = req.Headers["Origin"] ?? "*";
+                if (origin != "*" && Array.IndexOf(allowedOrigins, origin) < 0)
+                {
+                    res.StatusCode = 403;
+                    res.Close();
+                    return;
+                }
                 res.Headers.Add("Access-Control-Allow-Origin", origin);
                 res.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
                 res.Headers.Add("Access-Control-Allow-Headers", "*");

@@ -13,7 +13,9 @@ for i in $(seq 50); do [ -s "$tmp/display" ] && break; sleep 0.1; done
 export DISPLAY=:$(cat "$tmp/display")
 trayer --edge top --align right --widthtype pixel --width 200 --height 40 2>/dev/null & pids+=($!)
 for i in $(seq 50); do xdotool search --class trayer >/dev/null && break; sleep 0.1; done
-mono bin/Debug/net48/JalroVo.exe & app=$!; pids+=($app)
+cp -r bin/Debug/net48 "$tmp/app"   # a copy whose setting allows the test's web origin
+sed -i 's|"AllowedOrigins" value=""|"AllowedOrigins" value="http://app.test"|' "$tmp/app/JalroVo.exe.config"
+mono "$tmp/app/JalroVo.exe" & app=$!; pids+=($app)
 for i in $(seq 100); do curl -s -m 1 "$URL/" >/dev/null && break; sleep 0.2; done
 
 # wait_for FILE PATTERN COUNT: true once PATTERN shows COUNT times in FILE, within 5 seconds
@@ -27,6 +29,7 @@ test_status() {
     curl -si -H 'Origin: http://app.test' "$URL/" >"$tmp/status"
     grep -q '^Access-Control-Allow-Origin: http://app.test' "$tmp/status" &&
     grep -q '{"status":"active",.*"version":"1.5.1"}' "$tmp/status" &&
+    [ "$(curl -s -o /dev/null -w '%{http_code}' -H 'Origin: http://other.test' "$URL/")" = 403 ] &&
     [ "$(curl -s -o /dev/null -w '%{http_code}' -X OPTIONS "$URL/")" = 204 ]
 }
 
@@ -35,7 +38,7 @@ test_trigger_key() {
     grep -q '"config","version":"1.5.1","key":"V","vKey":86}' "$tmp/config" &&
     set_vkey b 0x42 && wait_for "$tmp/config" '"key":"B","vKey":66}' 1 &&
     set_vkey v 86 && wait_for "$tmp/config" '"key":"V","vKey":86}' 2 &&
-    set_vkey '' 0x43 && sleep 0.5 && [ "$(grep -c '"config"' "$tmp/config")" = 3 ]
+    set_vkey '' 0x43 && curl -s -H 'Origin: http://other.test' "$URL/set_vkey?key=c&vKey=0x43" && sleep 0.5 && [ "$(grep -c '"config"' "$tmp/config")" = 3 ]
 }
 
 test_push_to_talk() {
