@@ -22,7 +22,7 @@ namespace DalriTia
         private static bool isPressed = false;
 
         private static HttpListener httpListener;
-        private static readonly List<System.Net.HttpListenerResponse> sseSubscribers = new List<System.Net.HttpListenerResponse>();
+        private static readonly List<HttpListenerResponse> sseSubscribers = new List<HttpListenerResponse>();
         private static readonly object sseLock = new object();
         private static readonly string[] allowedOrigins = (ConfigurationManager.AppSettings["AllowedOrigins"] ?? "").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
